@@ -99,11 +99,11 @@ namespace GalneZa
                 WINAPI.USER32.ExtendedWindowStyles extendedStyle = WINAPI.USER32.GetExtendedWindowStyles(hwnd);
                 WINAPI.USER32.SetExtendedWindowStyles(hwnd, extendedStyle | WINAPI.USER32.ExtendedWindowStyles.Transparent);
             };
-            // Starts with the lighter locked-look brushes even though lk starts false and the
-            // window is not click-through yet.
-            this.Background = overlayLockBackground;
-            this.GiftTitle.Background = subtitleLockBackground;
-            this.ChatTitle.Background = subtitleLockBackground;
+            // Starts with the unlocked-look brushes, as lk starts false and the window is not
+            // click-through yet.
+            this.Background = overlayBackground;
+            this.GiftTitle.Background = subtitleBackground;
+            this.ChatTitle.Background = subtitleBackground;
             this.ShowInTaskbar = false;
             this.Topmost = true;
             this.Top = SystemParameters.WorkArea.Top + 100;
@@ -143,12 +143,12 @@ namespace GalneZa
             this.SizeChanged += MainOverlay_SizeChanged;
             this.LocationChanged += MainOverlay_LocationChanged;
 
-            // arg[0] is the exe path; with no first argument the index throws, so the catch below
-            // logs a pipe error and neither mode starts.
+            // arg[0] is the exe path; with no first argument the pipe check is skipped and the
+            // room-id block below reports the missing room id.
             var arg = Environment.GetCommandLineArgs();
             try
             {
-                if (arg[1] == "pipe")
+                if (arg.Length > 1 && arg[1] == "pipe")
                 {
                     // The pipe loop is started on a pool thread, so every message must be
                     // marshalled back to the UI thread before it reaches any control.
@@ -416,11 +416,15 @@ namespace GalneZa
             {
                 IntPtr hwnd = new WindowInteropHelper(this).Handle;
                 int exStyle = GetWindowLong(hwnd, GWL_EXSTYLE);
-                // Only the transparent bit is cleared; the layered bit stays, and the locked-look
-                // background is kept as well.
+                // Only the transparent bit is cleared; the layered bit stays, and the unlocked look
+                // comes back.
                 exStyle = exStyle & (~WS_EX_TRANSPARENT);
                 SetWindowLong(hwnd, GWL_EXSTYLE, exStyle);
                 this.titleWnd.LockImg.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/res/icon45.png", UriKind.Relative));
+
+                this.Background = overlayBackground;
+                this.GiftTitle.Background = subtitleBackground;
+                this.ChatTitle.Background = subtitleBackground;
                 // The title window stays the way to unlock, because it is a separate window and
                 // never click-through.
                 this.titleWnd.Show();
