@@ -136,7 +136,7 @@ namespace GalneZa
             this.titleWnd.DisplayBtn.Click += sb_DisplayBtnClicked;
             this.titleWnd.MouseRightButtonDown += TitleBar_MouseRightButtonDown;
 
-            roomWnd.OKBtm.Click += OKBtm_Click;
+            roomWnd.OKBtn.Click += OKBtn_Click;
 
             danmuConn.Disconnected += b_Disconnected;
             danmuConn.ReceivedDanmaku += b_ReceivedDanmaku;
@@ -154,11 +154,11 @@ namespace GalneZa
                     // marshalled back to the UI thread before it reaches any control.
                     Task.Run(() =>
                     {
-                        StartListeningAsync(pipeName, messageReceievd =>
+                        StartListeningAsync(pipeName, message =>
                         {
                             this.Dispatcher.Invoke(() =>
                             {
-                                danmuMessageReceievd(messageReceievd);
+                                danmuMessageReceived(message);
                             });
                         });
                     });
@@ -210,7 +210,7 @@ namespace GalneZa
         /// Expects JSON with a "function" name and, for the add commands, an "arguments" array of
         /// objects; unknown functions and message types are ignored.
         /// </summary>
-        private async void danmuMessageReceievd(string message)
+        private async void danmuMessageReceived(string message)
         {
             Console.WriteLine(message);
             try
@@ -261,7 +261,7 @@ namespace GalneZa
         /// Only one client at a time; each connection carries a single message, read until the
         /// client closes its end.
         /// </summary>
-        public static async void StartListeningAsync(string pipeName, Action<string> messageRecieved)
+        public static async void StartListeningAsync(string pipeName, Action<string> messageReceived)
         {
             try
             {
@@ -277,10 +277,10 @@ namespace GalneZa
                         await pipe.WaitForConnectionAsync();
                         // ReadToEnd blocks this pool thread until the writer disconnects, so a
                         // client that keeps the pipe open stalls all later messages.
-                        string messageje = new StreamReader(pipe).ReadToEnd();
-                        if (messageje!=null && messageRecieved != null)
+                        string message = new StreamReader(pipe).ReadToEnd();
+                        if (message!=null && messageReceived != null)
                         {
-                            messageRecieved(messageje);
+                            messageReceived(message);
                         }
                         // Disconnect must come before the next WaitForConnectionAsync, or the same
                         // server instance cannot accept a new client.
@@ -313,7 +313,7 @@ namespace GalneZa
         /// Runs when the room-id window is confirmed: checks the id, drops the old connection, then
         /// connects with the same retry scheme as at load.
         /// </summary>
-        private async void OKBtm_Click(object sender, System.Windows.RoutedEventArgs e)
+        private async void OKBtn_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             this.roomWnd.Hide();
             try {

@@ -4,7 +4,7 @@ using System.Windows;
 namespace GalneZa
 {
     /// <summary>
-    /// Asks for a room id; the overlay shows it again and again and handles OKBtm.
+    /// Asks for a room id; the overlay shows it again and again and handles OKBtn.
     /// </summary>
     public partial class RoomIdWnd : Window
     {
