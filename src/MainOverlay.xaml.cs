@@ -65,7 +65,7 @@ namespace GalneZa
             Topmost = true;
             // Runs every 2 seconds on this window's dispatcher, so the handler may touch WPF
             // objects without Invoke.
-            timer = new DispatcherTimer(new TimeSpan(0, 0, 2),DispatcherPriority.Normal, new EventHandler(FuckMicrosoft), this.Dispatcher);
+            timer = new DispatcherTimer(new TimeSpan(0, 0, 2),DispatcherPriority.Normal, new EventHandler(Timer_Tick), this.Dispatcher);
             timer.Start();
         }
 
@@ -78,13 +78,12 @@ namespace GalneZa
             styles |= WINAPI.USER32.ExtendedWindowStyles.MINIMIZEBOX;
             WINAPI.USER32.SetExtendedWindowStyles(helper.Handle, styles);
 
-            // Despite the name this holds the normal window style (GWL_STYLE); clearing WS_BORDER
-            // and WS_THICKFRAME stops a frame or resize edge being drawn around the borderless
-            // window.
-            int exStyle = WINAPI.USER32.GetWindowLong(helper.Handle, WINAPI.USER32.GWL_STYLE);
-            exStyle &= ~WINAPI.USER32.WS_BORDER;
-            exStyle &= ~WINAPI.USER32.WS_THICKFRAME;
-            WINAPI.USER32.SetWindowLong(helper.Handle, WINAPI.USER32.GWL_STYLE, exStyle);
+            // Clearing WS_BORDER and WS_THICKFRAME from the normal window style (GWL_STYLE) stops a
+            // frame or resize edge being drawn around the borderless window.
+            int style = WINAPI.USER32.GetWindowLong(helper.Handle, WINAPI.USER32.GWL_STYLE);
+            style &= ~WINAPI.USER32.WS_BORDER;
+            style &= ~WINAPI.USER32.WS_THICKFRAME;
+            WINAPI.USER32.SetWindowLong(helper.Handle, WINAPI.USER32.GWL_STYLE, style);
 
             // Hides the overlay from screen capture while affinity is true; it must follow the
             // style changes because it also needs the handle.
@@ -93,13 +92,13 @@ namespace GalneZa
             this.Activated += overlay_Activated;
             // SourceInitialized has already fired by the time Loaded runs, so this handler is only
             // reached if the window source is created again.
-            this.SourceInitialized += (object cm, System.EventArgs x) =>
+            this.SourceInitialized += (object source, System.EventArgs args) =>
             {
                 IntPtr hwnd = new WindowInteropHelper(this).Handle;
                 WINAPI.USER32.ExtendedWindowStyles extendedStyle = WINAPI.USER32.GetExtendedWindowStyles(hwnd);
                 WINAPI.USER32.SetExtendedWindowStyles(hwnd, extendedStyle | WINAPI.USER32.ExtendedWindowStyles.Transparent);
             };
-            // Starts with the unlocked-look brushes, as lk starts false and the window is not
+            // Starts with the unlocked-look brushes, as locked starts false and the window is not
             // click-through yet.
             this.Background = overlayBackground;
             this.GiftTitle.Background = subtitleBackground;
@@ -138,8 +137,8 @@ namespace GalneZa
 
             roomWnd.OKBtn.Click += OKBtn_Click;
 
-            danmuConn.Disconnected += b_Disconnected;
-            danmuConn.ReceivedDanmaku += b_ReceivedDanmaku;
+            danmuConn.Disconnected += danmuConn_Disconnected;
+            danmuConn.ReceivedDanmaku += danmuConn_ReceivedDanmaku;
             this.SizeChanged += MainOverlay_SizeChanged;
             this.LocationChanged += MainOverlay_LocationChanged;
 
@@ -391,14 +390,13 @@ namespace GalneZa
         }
 
         /// <summary>
-        /// lk true means locked: the overlay lets all mouse input pass through to the windows
-        /// below.
+        /// While locked, the overlay lets all mouse input pass through to the windows below.
         /// </summary>
-        bool lk = false;
+        bool locked = false;
         private void sb_DisplayBtnClicked(object sender, RoutedEventArgs e)
         {
-            lk = !lk;
-            if (lk)
+            locked = !locked;
+            if (locked)
             {
                 IntPtr hwnd = new WindowInteropHelper(this).Handle;
                 int exStyle = GetWindowLong(hwnd, GWL_EXSTYLE);
@@ -498,7 +496,7 @@ namespace GalneZa
         /// Polled every 2 s: with a full-screen window in front, the overlay is re-raised if pinned
         /// and its title bar is hidden.
         /// </summary>
-        private void FuckMicrosoft(object sender, EventArgs eventArgs)
+        private void Timer_Tick(object sender, EventArgs eventArgs)
         {
             if (CheckFullscreen())
             {
@@ -742,7 +740,7 @@ namespace GalneZa
             this.ChatScrollView.ScrollToBottom();
         }
 
-        private void b_ReceivedDanmaku(object sender, ReceivedDanmakuArgs e)
+        private void danmuConn_ReceivedDanmaku(object sender, ReceivedDanmakuArgs e)
         {
             // Type 0 is a user entering, 1 a chat message and 2 a gift; other types are ignored.
             switch (e.type)
@@ -763,7 +761,7 @@ namespace GalneZa
         /// Reconnects to the last room id with the same retry scheme; after a pipe start roomId is
         /// still 0.
         /// </summary>
-        private async void b_Disconnected(object sender, DisconnectEvtArgs args)
+        private async void danmuConn_Disconnected(object sender, DisconnectEvtArgs args)
         {
             bool isSuccess = false;
             isSuccess = await danmuConn.ConnectAsync(roomId);

@@ -26,13 +26,13 @@ namespace GalneZa
             {
                 // ReadAsync may return fewer bytes than asked, so reading loops until count bytes
                 // are in.
-                int count2 = await stream.ReadAsync(buffer, offset, count - read, ct);
+                int chunk = await stream.ReadAsync(buffer, offset, count - read, ct);
                 // A read of 0 means the stream has ended; it is reported as a disposed stream
                 // instead of returning a short buffer.
-                if (count2 == 0)
+                if (chunk == 0)
                     throw new ObjectDisposedException(null);
-                read += count2;
-                offset += count2;
+                read += chunk;
+                offset += chunk;
             }
         }
     }
