@@ -118,12 +118,12 @@ namespace GalneZa
             this.titleWnd.Background = titleWndBackground;
             // The title bar is a separate 50 px owned window kept just above the overlay; the two
             // handlers below move it whenever the overlay moves or resizes.
-            this.titleWnd.Top = this.Top - 50;
+            this.titleWnd.Top = this.Top - titleHeight;
             this.titleWnd.Left = this.Left;
             // ActualWidth may still read 0 this early; the SizeChanged handler corrects the width
             // once layout runs.
             this.titleWnd.Width = this.ActualWidth;
-            this.titleWnd.Height = 50;
+            this.titleWnd.Height = titleHeight;
             // Owner makes the title window minimise and close with the overlay and stay above it
             // in z-order.
             this.titleWnd.Owner = this;
@@ -180,8 +180,7 @@ namespace GalneZa
                 AddLogMsg("请传入正确的房间号。");
                 return;
             }
-            bool isSuccess = false;
-            isSuccess = await danmuConn.ConnectAsync(roomId);
+            bool isSuccess = await danmuConn.ConnectAsync(roomId);
 
             if (!isSuccess && danmuConn.Error != null)
             {
@@ -294,18 +293,18 @@ namespace GalneZa
         }
         private void MainOverlay_LocationChanged(object sender, System.EventArgs e)
         {
-            this.titleWnd.Top = this.Top - 50;
+            this.titleWnd.Top = this.Top - titleHeight;
             this.titleWnd.Left = this.Left;
             this.titleWnd.Width = this.ActualWidth;
-            this.titleWnd.Height = 50;
+            this.titleWnd.Height = titleHeight;
         }
 
         private void MainOverlay_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            this.titleWnd.Top = this.Top - 50;
+            this.titleWnd.Top = this.Top - titleHeight;
             this.titleWnd.Left = this.Left;
             this.titleWnd.Width = this.ActualWidth;
-            this.titleWnd.Height = 50;
+            this.titleWnd.Height = titleHeight;
         }
 
         /// <summary>
@@ -336,8 +335,7 @@ namespace GalneZa
                 danmuConn.Disconnect();
             }
             catch (Exception) { }
-            bool isSuccess = false;
-            isSuccess = await danmuConn.ConnectAsync(roomId);
+            bool isSuccess = await danmuConn.ConnectAsync(roomId);
 
             if (!isSuccess && danmuConn.Error != null)
             {
@@ -463,7 +461,6 @@ namespace GalneZa
             IntPtr ForegroundWindowHandle = GetForegroundWindow();
             IntPtr DesktopWindowHandle = GetDesktopWindow();
             IntPtr ShellWindowHandle = GetShellWindow();
-            WindowInteropHelper thisOverlayWindowHelper = new WindowInteropHelper(this);
             StringBuilder sbClassName = new StringBuilder(256);
             GetClassName(ForegroundWindowHandle, sbClassName, sbClassName.Capacity);
             // WorkerW is the desktop background window, so a click on the desktop must not count
@@ -763,8 +760,7 @@ namespace GalneZa
         /// </summary>
         private async void danmuConn_Disconnected(object sender, DisconnectEvtArgs args)
         {
-            bool isSuccess = false;
-            isSuccess = await danmuConn.ConnectAsync(roomId);
+            bool isSuccess = await danmuConn.ConnectAsync(roomId);
 
             if (!isSuccess && danmuConn.Error != null)
             {
